@@ -1,0 +1,100 @@
+using System.Collections.Concurrent;
+using System.Globalization;
+
+namespace MelsaRa.AppBuster.LibEngine.Support;
+
+/// <summary>
+/// Folder sizes, kept with the folder's last write time so that an unchanged folder is not summed
+/// again; Save writes them to a file in the program's local data folder, which the next run reads.
+/// </summary>
+public static class FileSizeCache
+{
+  private static readonly ConcurrentDictionary<string, (long Size, long Stamp)> Sizes = new(StringComparer.OrdinalIgnoreCase);
+  private static bool _Loaded;
+  private static readonly object LoadLock = new();
+
+  /// <summary>
+  /// The cache file (default: the program's folder under the local application data, named after
+  /// its company and product).
+  /// </summary>
+  public static string FileName { get; set; } = DefaultFileName();
+
+  /// <summary>
+  /// The size of all files below the folder, from the cache while the folder is unchanged; 0 for
+  /// a folder that is not there.
+  /// </summary>
+  public static long GetFolderSize(string? folder)
+  {
+    if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
+      return 0;
+    EnsureLoaded();
+    var stamp = Directory.GetLastWriteTimeUtc(folder).Ticks;
+    if (Sizes.TryGetValue(folder, out var cached) && cached.Stamp == stamp)
+      return cached.Size;
+
+    long size = 0;
+    var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint };
+    foreach (var file in new DirectoryInfo(folder).EnumerateFiles("*", options))
+      size += file.Length;
+    Sizes[folder] = (size, stamp);
+    return size;
+  }
+
+  public static void Save()
+  {
+    EnsureLoaded();
+    if (Path.GetDirectoryName(FileName) is { Length: > 0 } folder)
+      Directory.CreateDirectory(folder);
+    File.WriteAllLines(FileName, Sizes.Select(s =>
+      string.Join('\t', s.Value.Size.ToString(CultureInfo.InvariantCulture), s.Value.Stamp.ToString(CultureInfo.InvariantCulture), s.Key)));
+  }
+
+  private static void EnsureLoaded()
+  {
+    lock (LoadLock)
+    {
+      if (_Loaded)
+        return;
+      _Loaded = true;
+      try
+      {
+        if (!File.Exists(FileName))
+          return;
+        foreach (var line in File.ReadLines(FileName))
+        {
+          var parts = line.Split('\t', 3);
+          if (parts.Length == 3 && long.TryParse(parts[0], CultureInfo.InvariantCulture, out var size)
+              && long.TryParse(parts[1], CultureInfo.InvariantCulture, out var stamp))
+            Sizes.TryAdd(parts[2], (size, stamp));
+        }
+      }
+      catch (Exception)
+      {
+        // A damaged cache is rebuilt.
+      }
+    }
+  }
+
+  /// <summary>
+  /// For tests: forget what is in memory, so the next call reads the file again.
+  /// </summary>
+  internal static void Reset()
+  {
+    lock (LoadLock)
+    {
+      Sizes.Clear();
+      _Loaded = false;
+    }
+  }
+
+  private static string DefaultFileName()
+  {
+    var entry = System.Reflection.Assembly.GetEntryAssembly();
+    var company = entry?.GetCustomAttributes(typeof(System.Reflection.AssemblyCompanyAttribute), false)
+      .OfType<System.Reflection.AssemblyCompanyAttribute>().FirstOrDefault()?.Company;
+    var product = entry?.GetCustomAttributes(typeof(System.Reflection.AssemblyProductAttribute), false)
+      .OfType<System.Reflection.AssemblyProductAttribute>().FirstOrDefault()?.Product;
+    return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+      company ?? "MelsaRa", product ?? "AppBuster", "FileSizeCache.tsv");
+  }
+}
