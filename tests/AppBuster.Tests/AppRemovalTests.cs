@@ -5,6 +5,8 @@ using MelsaRa.AppBuster.LibEngine.Support.FileOps;
 
 namespace AppBuster.Tests;
 
+// Shares the collection of the tests that change PATH: its broker finds python3 there.
+[Collection("ProcessEnvironment")]
 public sealed class AppRemovalTests : IDisposable
 {
   private readonly string _Root = Directory.CreateTempSubdirectory("ab-remove-").FullName;

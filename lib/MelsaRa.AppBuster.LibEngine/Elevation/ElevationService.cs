@@ -24,6 +24,7 @@ public interface IElevationService
 [JsonDerivedType(typeof(RemovePackageCommand), "RemovePackage")]
 [JsonDerivedType(typeof(DeleteLeftoversCommand), "DeleteLeftovers")]
 [JsonDerivedType(typeof(CloseProcessesCommand), "CloseProcesses")]
+[JsonDerivedType(typeof(WingetUpgradeCommand), "WingetUpgrade")]
 public abstract class ElevationCommand;
 
 public class CreateSystemRestorePointCommand : ElevationCommand
@@ -57,6 +58,14 @@ public class DeleteLeftoversCommand : ElevationCommand
 public class CloseProcessesCommand : ElevationCommand
 {
   public List<int> ProcessIds { get; set; } = [];
+}
+
+/// <summary>
+/// Upgrades one winget package.
+/// </summary>
+public class WingetUpgradeCommand : ElevationCommand
+{
+  public string PackageId { get; set; } = string.Empty;
 }
 
 public class ElevationResponse

@@ -1,0 +1,5 @@
+namespace MelsaRa.AppBuster.LibEngine.Dashboard;
+
+public interface IDashboardService;
+
+public class DashboardService : IDashboardService;
