@@ -206,7 +206,7 @@ public class SingleInstance(Guid instanceGuid)
 
   /// <summary>
   /// True for the first instance, which then holds the mutex until DeInitialize. A later
-  /// instance gets false and, when asked, brings the first one's main window to the front.
+  /// instance gets false and, when asked, asks the first one's main window to come to the front.
   /// </summary>
   public bool IsFirstInstanceOfApplication(bool activateFirstInstance)
   {
@@ -236,19 +236,21 @@ public class SingleInstance(Guid instanceGuid)
     _Mutex = null;
   }
 
+  /// <summary>
+  /// The window message a later instance broadcasts; the first instance's main window answers it
+  /// by coming to the front (0 where there are no window messages).
+  /// </summary>
+  public static int ActivateMessage { get; } = OperatingSystem.IsWindows() ? RegisterWindowMessage("MelsaRa.SingleInstance.Activate") : 0;
+
   private static void ActivateFirstInstance()
   {
-    using var current = Process.GetCurrentProcess();
-    foreach (var process in Process.GetProcessesByName(current.ProcessName))
-    {
-      using (process)
-      {
-        if (process.Id != current.Id && process.MainWindowHandle != IntPtr.Zero && OperatingSystem.IsWindows())
-          SetForegroundWindow(process.MainWindowHandle);
-      }
-    }
+    if (ActivateMessage != 0)
+      PostMessage(new IntPtr(0xFFFF), ActivateMessage, IntPtr.Zero, IntPtr.Zero);
   }
 
+  [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+  private static extern int RegisterWindowMessage(string message);
+
   [System.Runtime.InteropServices.DllImport("user32.dll")]
-  private static extern bool SetForegroundWindow(IntPtr hWnd);
+  private static extern bool PostMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 }

@@ -1,0 +1,76 @@
+using System.Globalization;
+using MelsaRa.Shared.Lib.Base.Settings;
+using MelsaRa.Shared.Lib.UI.Converter;
+using MelsaRa.Shared.Lib.UI.Support;
+
+namespace AppBuster.Tests;
+
+// UICulture changes the process's cultures: no other test may run meanwhile.
+[Collection("ProcessEnvironment")]
+public class UiRulesTests
+{
+  [Fact]
+  public void ConvertBytes_GivesTheSizesAsTheGridShowsThem()
+  {
+    var previous = CultureInfo.CurrentCulture;
+    CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+    try
+    {
+      Assert.Equal("512 B", Converter.ConvertBytes(512, 2, true));
+      Assert.Equal("1.50 KB", Converter.ConvertBytes(1536, 2, true));
+      Assert.Equal("2.25 GB", Converter.ConvertBytes(2_415_919_104, 2, true));
+      Assert.Equal("0 B", Converter.ConvertBytes(0, 2, true));
+      Assert.Equal(string.Empty, Converter.ConvertBytes(0, 2, showZero: false));
+    }
+    finally
+    {
+      CultureInfo.CurrentCulture = previous;
+    }
+  }
+
+  [Fact]
+  public void UICulture_SwitchesTheCultureThatResourceLookupsUse()
+  {
+    var previous = (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture);
+    try
+    {
+      UICulture.SetCurrentCulture("de-DE", null, false);
+
+      Assert.Equal("de-DE", CultureInfo.CurrentUICulture.Name);
+      Assert.Equal("de-DE", CultureInfo.DefaultThreadCurrentUICulture!.Name);
+      Assert.True(UICulture.IsLangAlreadySet("de"));
+      Assert.False(UICulture.IsLangAlreadySet("fr"));
+      Assert.Equal("1,50 KB", Converter.ConvertBytes(1536, 2, true));
+
+      UICulture.SetCurrentCulture(string.Empty, null, false);
+      Assert.Equal("de-DE", CultureInfo.CurrentUICulture.Name);
+    }
+    finally
+    {
+      (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture) = previous;
+      CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = null;
+    }
+  }
+
+  [Fact]
+  public void FormattedText_MarkupBecomesRuns()
+  {
+    var parts = TextBlockHelper.Parse("<b>Remove</b> F<hl>o</hl>o\n2 < 3");
+
+    Assert.Equal(["Remove", " F", "o", "o", "", "2 < 3"], parts.Select(p => p.Text));
+    Assert.True(parts[0].Bold);
+    Assert.True(parts[2].Highlight);
+    Assert.False(parts[3].Highlight);
+    Assert.True(parts[4].LineBreak);
+  }
+
+  [Fact]
+  public void ThemeFile_FollowsTheModeAndWindows()
+  {
+    Assert.Equal("Dark.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.Dark, false, false));
+    Assert.Equal("Light.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.FollowSystem, false, false));
+    Assert.Equal("Light.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.FollowSystemInverted, false, true));
+    Assert.Equal("HighContrast.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.HighContrastBlack, false, false));
+    Assert.Equal("HighContrast.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.Light, true, false));
+  }
+}
