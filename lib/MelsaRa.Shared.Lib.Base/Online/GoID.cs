@@ -39,7 +39,10 @@ public static class GoID
   public static void OpenHelpID(int helpID, string? anchor) =>
     Browser.OpenURI(GetUri(helpID) + (string.IsNullOrEmpty(anchor) ? string.Empty : "#" + anchor));
 
-  internal static string GetUri(int goID) =>
+  /// <summary>
+  /// The go-link of an ID (a page, a help page or a product page).
+  /// </summary>
+  public static string GetUri(int goID) =>
     $"{BaseUri}{_BaseID}?goid={goID}&lang={CultureInfo.CurrentUICulture.TwoLetterISOLanguageName}";
 }
 

@@ -34,14 +34,14 @@ public class DialogWindow : Window
       WindowStartupLocation = WindowStartupLocation.CenterScreen;
   }
 
-  internal static Button MakeButton(string text, RoutedEventHandler click, bool isDefault = false, bool isCancel = false)
+  protected internal static Button MakeButton(string text, RoutedEventHandler click, bool isDefault = false, bool isCancel = false)
   {
     var button = new Button { Content = text, MinWidth = 88, Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4), IsDefault = isDefault, IsCancel = isCancel };
     button.Click += click;
     return button;
   }
 
-  internal static TextBlock MakeText(string text, double size = 0, FontWeight? weight = null)
+  protected internal static TextBlock MakeText(string text, double size = 0, FontWeight? weight = null)
   {
     var block = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 520 };
     Support.TextBlockHelper.SetFormattedText(block, text);
