@@ -3,7 +3,7 @@ using MelsaRa.AppBuster.LibEngine.Elevation;
 using MelsaRa.AppBuster.LibEngine.Support.FileOps;
 using MelsaRa.AppBuster.LibEngine.Winget;
 using MelsaRa.AppBuster.WinApp.Configuration;
-using MelsaRa.AppBuster.WinApp.Dialogs.ActionDialog;
+using static MelsaRa.AppBuster.WinApp.Dialogs.ActionDialog;
 using MelsaRa.AppBuster.WinApp.ViewModel;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Security;
@@ -1112,7 +1112,7 @@ public class AppPackageListVM : ObservableCollection<AppPackageVM>
             worker.ReportProgress(0,
                 new Status
                 {
-                    Progress = failures.Count > 0 ? ProgressType.Failed : ProgressType.FinishedAll,
+                    Progress = failures.Count > 0 ? ProgressType.FinishedWithErrors : ProgressType.Finished,
                     Package = null,
                     TotalCount = totalCount,
                     RemovedCount = removedCount,
@@ -1331,7 +1331,7 @@ public class AppPackageListVM : ObservableCollection<AppPackageVM>
             worker.ReportProgress(0,
                 new Status
                 {
-                    Progress = failures.Count > 0 ? ProgressType.Failed : ProgressType.FinishedAll,
+                    Progress = failures.Count > 0 ? ProgressType.FinishedWithErrors : ProgressType.Finished,
                     Package = null,
                     TotalCount = totalCount,
                     RemovedCount = removedCount,
@@ -1630,7 +1630,7 @@ public class AppPackageListVM : ObservableCollection<AppPackageVM>
             worker.ReportProgress(0,
                 new Status
                 {
-                    Progress = anyError ? ProgressType.Failed : ProgressType.FinishedAll,
+                    Progress = anyError ? ProgressType.FinishedWithErrors : ProgressType.Finished,
                     Package = null,
                     TotalCount = totalCount,
                 });

@@ -7,7 +7,6 @@ using MelsaRa.AppBuster.WinApp.UI.Dialogs;
 using MelsaRa.AppBuster.WinApp.ViewModel;
 using MelsaRa.Shared.Lib.Base.Config;
 using MelsaRa.Shared.Lib.Base.FileEx;
-using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Online;
 using MelsaRa.Shared.Lib.Base.Security;
 using MelsaRa.Shared.Lib.Base.Settings;

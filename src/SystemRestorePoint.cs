@@ -3,7 +3,6 @@ using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Security;
 using MelsaRa.Shared.Lib.Base.Support;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.Shared.Lib.UI.Extensions;
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.AppBuster.WinApp.Properties;
 using System;

@@ -2,11 +2,12 @@ using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.Shared.Lib.Base;
 using Microsoft.Win32;
 using Logging = MelsaRa.Shared.Lib.Base.Logging;
-using Support = MelsaRa.Shared.Lib.Base.Support;
 using UserRole = MelsaRa.Shared.Lib.Base.Security.UserRole;
 
 namespace MelsaRa.AppBuster.WinApp.Configuration
 {
+  using Support = MelsaRa.Shared.Lib.Base.Support;
+
   /// <summary>
   /// Process-wide settings holder; Load replaces UserSettings, and every setter that changes a
   /// value writes the file at once.

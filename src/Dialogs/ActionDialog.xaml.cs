@@ -8,7 +8,6 @@ using System.Text;
 
 using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.AppBuster.WinApp.Properties;
-using MelsaRa.AppBuster.WinApp.Utilities;
 using MelsaRa.AppBuster.WinApp.UI.Support;
 using MelsaRa.AppBuster.WinApp.ViewModel;
 using MelsaRa.Shared.Lib.UI.Dialogs;
@@ -63,25 +62,25 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
 
             //titulo da janela de desinstalacao, e da fase de limpeza de restos
             _uninstallTitle = leftoversOnly
-                ? Resources.PackageDialog_Title_Remove
-                : Resources.PackageDialog_Title_Uninstall;
+                ? Properties.Resources.PackageDialog_Title_Remove
+                : Properties.Resources.PackageDialog_Title_Uninstall;
 
             //alterar dependendo da acao a executar
             if (_ActionType == ActionType.Install)
             {
-                Title = Resources.PackageDialog_Title_Install;
-                Action.SetFormattedText(Resources.ActionDialog_Action_Install);
+                Title = Properties.Resources.PackageDialog_Title_Install;
+                Action.SetFormattedText(Properties.Resources.ActionDialog_Action_Install);
             }
             else if (_ActionType == ActionType.Update)
             {
-                Title = Resources.Winget_UpdateDialog_Title;
-                Action.SetFormattedText(Resources.Winget_UpdateDialog_Action);
+                Title = Properties.Resources.Winget_UpdateDialog_Title;
+                Action.SetFormattedText(Properties.Resources.Winget_UpdateDialog_Action);
             }
             else
             {
                 Title = _uninstallTitle;
 
-                var deleteText = Resources.ActionDialog_Action_Uninstall;
+                var deleteText = Properties.Resources.ActionDialog_Action_Uninstall;
                 // Means "some scope text already appended", not just the current-user flag. It
                 // decides whether the next part gets a separator. Example: AllUsers|Machine gives
                 // AllUser, separator, Machine.
@@ -90,7 +89,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                 // A null removal type adds no scope text, leaving only the base uninstall text.
                 if(_RemovalType?.HasFlag(AppPackage.RemovalType.CurrentUser) == true)
                 {
-                    deleteText += Resources.ActionDialog_Action_Uninstall_CurrentUser;
+                    deleteText += Properties.Resources.ActionDialog_Action_Uninstall_CurrentUser;
                     hasCurrentUser = true;
                 }
 
@@ -98,9 +97,9 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                 {
                     if (hasCurrentUser)
                     { //se o texto anterior possui algo, adicionar o separador ( , )
-                        deleteText += Resources.ActionDialog_Action_Uninstall_Separator;
+                        deleteText += Properties.Resources.ActionDialog_Action_Uninstall_Separator;
                     }
-                    deleteText += Resources.ActionDialog_Action_Uninstall_AllUser;
+                    deleteText += Properties.Resources.ActionDialog_Action_Uninstall_AllUser;
 
                     hasCurrentUser = true;
                 }
@@ -109,9 +108,9 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                 {
                     if (hasCurrentUser)
                     { //se o texto anterior possui algo, adicionar o separador ( , )
-                        deleteText += Resources.ActionDialog_Action_Uninstall_Separator;
+                        deleteText += Properties.Resources.ActionDialog_Action_Uninstall_Separator;
                     }
-                    deleteText += Resources.ActionDialog_Action_Uninstall_Machine;
+                    deleteText += Properties.Resources.ActionDialog_Action_Uninstall_Machine;
                 }
 
                 Action.SetFormattedText(deleteText);
@@ -134,7 +133,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                 case Status.ProgressType.Running:
 
                     //define que esta a trabalhar a app n de n total
-                    AppsCount.Text = string.Format(Resources.ActionDialog_AppsCount_Msg, status.CurrentCount, status.TotalCount);
+                    AppsCount.Text = string.Format(Properties.Resources.ActionDialog_AppsCount_Msg, status.CurrentCount, status.TotalCount);
                     AppsCountProgressBar.Maximum = status.TotalCount; //define o max da barra com o n de total de apps
                     AppsCountProgressBar.Value = status.CurrentCount; //apps ja processadas define o valor atual
 
@@ -161,10 +160,10 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                 case Status.ProgressType.CancelledByUser:
 
                     Action.SetFormattedText(_ActionType == ActionType.Update
-                        ? Resources.Winget_UpdateDialog_CancelledByUser
+                        ? Properties.Resources.Winget_UpdateDialog_CancelledByUser
                         : _ActionType == ActionType.Install
-                            ? Resources.ActionDialog_Action_Install_CancelledByUser
-                            : Resources.ActionDialog_Action_Uninstall_CancelledByUser);
+                            ? Properties.Resources.ActionDialog_Action_Install_CancelledByUser
+                            : Properties.Resources.ActionDialog_Action_Uninstall_CancelledByUser);
 
                     //esconde a info da app atual porque foi cancelado pelo utilizador
                     CurrentAppGrid.Visibility = Visibility.Hidden;
@@ -174,10 +173,10 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                 case Status.ProgressType.AbortedByError:
 
                     Action.SetFormattedText(_ActionType == ActionType.Update
-                        ? Resources.Winget_UpdateDialog_Error
+                        ? Properties.Resources.Winget_UpdateDialog_Error
                         : _ActionType == ActionType.Install
-                            ? Resources.ActionDialog_Action_Install_Error
-                            : Resources.ActionDialog_Action_Uninstall_Error);
+                            ? Properties.Resources.ActionDialog_Action_Install_Error
+                            : Properties.Resources.ActionDialog_Action_Uninstall_Error);
 
                     StatusError.Visibility = Visibility.Visible;
                     CurrentAppGrid.Visibility = Visibility.Hidden;
@@ -208,11 +207,11 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                     string resultText;
                     if (_ActionType == ActionType.Update)
                     {
-                        resultText = Resources.Winget_UpdateDialog_Finished;
+                        resultText = Properties.Resources.Winget_UpdateDialog_Finished;
                     }
                     else if (_ActionType == ActionType.Install)
                     {
-                        resultText = Resources.ActionDialog_Action_Install_Finished;
+                        resultText = Properties.Resources.ActionDialog_Action_Install_Finished;
                     }
                     else
                     {
@@ -223,14 +222,14 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                         // uses TotalCount, with the singular text only when exactly 1.
                         if (rebootOnly > 0)
                         {
-                            resultText = string.Format(Resources.ActionDialog_Result_RemovedAndRestart,
+                            resultText = string.Format(Properties.Resources.ActionDialog_Result_RemovedAndRestart,
                                 status.RemovedCount, rebootOnly);
                         }
                         else
                         {
                             resultText = status.TotalCount == 1
-                                ? Resources.ActionDialog_Result_Removed_1
-                                : string.Format(Resources.ActionDialog_Result_Removed_N, status.TotalCount);
+                                ? Properties.Resources.ActionDialog_Result_Removed_1
+                                : string.Format(Properties.Resources.ActionDialog_Result_Removed_N, status.TotalCount);
                         }
                     }
 
@@ -241,7 +240,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                     HideOverallProgress();
                     // Does nothing when there are no removed names, so the detail box is left as
                     // it was.
-                    ShowNameList(Resources.ActionDialog_Removed_Label, status.RemovedNames);
+                    ShowNameList(Properties.Resources.ActionDialog_Removed_Label, status.RemovedNames);
                     ShowTerminalExtras(status);
                     break;
 
@@ -259,12 +258,12 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                         var rebootOnly = PendingRestartOnlyCount(status);
 
                         Action.SetFormattedText(rebootOnly > 0
-                            ? string.Format(Resources.ActionDialog_Result_IssuesAndRestart,
+                            ? string.Format(Properties.Resources.ActionDialog_Result_IssuesAndRestart,
                                 status.RemovedCount, rebootOnly, failedCount)
-                            : string.Format(Resources.ActionDialog_Result_Issues,
+                            : string.Format(Properties.Resources.ActionDialog_Result_Issues,
                                 status.RemovedCount, failedCount));
 
-                        ActionDialog_Message_Desc.Text = Resources.ActionDialog_Skipped_Label;
+                        ActionDialog_Message_Desc.Text = Properties.Resources.ActionDialog_Skipped_Label;
                         ActionDialog_Message_Desc.Visibility = Visibility.Visible;
                         ActionDialog_MessageBox.Visibility = Visibility.Visible;
                         ActionDialog_Message.Text = string.Join(Environment.NewLine,
@@ -280,10 +279,10 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                     else if (_ActionType == ActionType.Install && status.Failures != null)
                     {
                         // install: lista das apps que falharam
-                        Action.SetFormattedText(string.Format(Resources.ActionDialog_Install_Result_Issues,
+                        Action.SetFormattedText(string.Format(Properties.Resources.ActionDialog_Install_Result_Issues,
                             status.RemovedCount, status.Failures.Count));
 
-                        ActionDialog_Message_Desc.Text = Resources.ActionDialog_Skipped_Label;
+                        ActionDialog_Message_Desc.Text = Properties.Resources.ActionDialog_Skipped_Label;
                         ActionDialog_Message_Desc.Visibility = Visibility.Visible;
                         ActionDialog_MessageBox.Visibility = Visibility.Visible;
                         ActionDialog_Message.Text = string.Join(Environment.NewLine,
@@ -291,7 +290,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                     }
                     else
                     {
-                        Action.SetFormattedText(Resources.Winget_UpdateDialog_FinishedWithErrors);
+                        Action.SetFormattedText(Properties.Resources.Winget_UpdateDialog_FinishedWithErrors);
                     }
                     ShowTerminalExtras(status);
                     break;
@@ -344,14 +343,14 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
 
             if (status.RemovalType != null)
             {
-                ScopeCaption.Text = string.Format("{0} {1}", Resources.ActionDialog_Scope_Label, ScopeText(status.RemovalType));
+                ScopeCaption.Text = string.Format("{0} {1}", Properties.Resources.ActionDialog_Scope_Label, ScopeText(status.RemovalType));
                 ScopeCaption.Visibility = Visibility.Visible;
             }
 
             if (status.RebootNames != null && status.RebootNames.Count > 0)
             {
-                RebootLabel.Text = Resources.ActionDialog_Reboot_Label;
-                RebootMessage.Text = string.Format(Resources.ActionDialog_Restart_Notice, status.RebootNames.Count)
+                RebootLabel.Text = Properties.Resources.ActionDialog_Reboot_Label;
+                RebootMessage.Text = string.Format(Properties.Resources.ActionDialog_Restart_Notice, status.RebootNames.Count)
                     + Environment.NewLine + Environment.NewLine
                     + string.Join(Environment.NewLine, status.RebootNames.Select(n => "•  " + n));
                 RebootBox.Visibility = Visibility.Visible;
@@ -374,10 +373,10 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
             var type = removalType.Value;
             // Precedence is Machine, then AllUsers. Any other value, including one with no flags
             // set, is shown as the current-user scope.
-            if (type.HasFlag(AppPackage.RemovalType.Machine)) return Resources.ActionDialog_Scope_Machine;
-            if (type.HasFlag(AppPackage.RemovalType.AllUsers)) return Resources.ActionDialog_Scope_AllUsers;
+            if (type.HasFlag(AppPackage.RemovalType.Machine)) return Properties.Resources.ActionDialog_Scope_Machine;
+            if (type.HasFlag(AppPackage.RemovalType.AllUsers)) return Properties.Resources.ActionDialog_Scope_AllUsers;
 
-            return Resources.ActionDialog_Scope_CurrentUser;
+            return Properties.Resources.ActionDialog_Scope_CurrentUser;
         }
 
         private void SaveLogButton_Click(object sender, RoutedEventArgs e)
@@ -400,8 +399,8 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
             }
             catch (Exception ex)
             {
-                MessageBoxEx.Show(string.Format(Resources.ActionDialog_SaveLog_Error, ex.Message),
-                    Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBoxEx.Show(string.Format(Properties.Resources.ActionDialog_SaveLog_Error, ex.Message),
+                    Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -409,33 +408,33 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
         {
             var report = new StringBuilder();
 
-            report.AppendLine(Resources.ApplicationName);
-            report.AppendLine($"{Resources.ActionDialog_SaveLog_Header} {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
+            report.AppendLine(Properties.Resources.ApplicationName);
+            report.AppendLine($"{Properties.Resources.ActionDialog_SaveLog_Header} {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
 
             if (status.RemovalType != null)
             {
-                report.AppendLine($"{Resources.ActionDialog_Scope_Label} {ScopeText(status.RemovalType)}");
+                report.AppendLine($"{Properties.Resources.ActionDialog_Scope_Label} {ScopeText(status.RemovalType)}");
             }
 
             report.AppendLine();
 
             if (status.RemovedNames != null && status.RemovedNames.Count > 0)
             {
-                report.AppendLine(Resources.ActionDialog_Removed_Label);
+                report.AppendLine(Properties.Resources.ActionDialog_Removed_Label);
                 foreach (var name in status.RemovedNames) report.AppendLine($"  - {name}");
                 report.AppendLine();
             }
 
             if (status.RebootNames != null && status.RebootNames.Count > 0)
             {
-                report.AppendLine(Resources.ActionDialog_Reboot_Label);
+                report.AppendLine(Properties.Resources.ActionDialog_Reboot_Label);
                 foreach (var name in status.RebootNames) report.AppendLine($"  - {name}");
                 report.AppendLine();
             }
 
             if (status.Failures != null && status.Failures.Count > 0)
             {
-                report.AppendLine(Resources.ActionDialog_Skipped_Label);
+                report.AppendLine(Properties.Resources.ActionDialog_Skipped_Label);
                 foreach (var failure in status.Failures) report.AppendLine($"  - {failure.DisplayName} — {failure.Reason}");
                 report.AppendLine();
             }
@@ -562,8 +561,8 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                 // arriving while it is open does not open a second prompt.
                 this.ShouldAskUserToCancel = false;
 
-                if (MessageBoxEx.Show(Resources.ActionDialog_Cancel_Msg,
-                                    Resources.ActionDialog_Cancel_Title,
+                if (MessageBoxEx.Show(Properties.Resources.ActionDialog_Cancel_Msg,
+                                    Properties.Resources.ActionDialog_Cancel_Title,
                                     MessageBoxButton.YesNo,
                                     MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
@@ -593,7 +592,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
         {
             //atualiza info, e define finished como concluido
             CancelButton.IsEnabled = true;
-            CancelButton.Content = Resources.Button_Close;
+            CancelButton.Content = Properties.Resources.Button_Close;
             // From here on Window_Closing lets the window close, and the Cancel button acts as
             // Close.
             this.Finished = true;

@@ -14,7 +14,6 @@ using MelsaRa.AppBuster.WinApp.Properties;
 using MelsaRa.AppBuster.WinApp.UI.Controls;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Security;
-using MelsaRa.Shared.Lib.UI.Controls.Helpers;
 using MelsaRa.Shared.Lib.UI.Converter;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using MelsaRa.Shared.Lib.UI.Support.Icons;

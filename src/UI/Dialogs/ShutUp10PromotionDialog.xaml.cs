@@ -1,7 +1,6 @@
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.AppBuster.WinApp.Promotion;
 using MelsaRa.AppBuster.WinApp.Properties;
-using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Online;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
@@ -267,7 +266,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs
 
             // Started as the desktop user so it does not inherit this process's elevation. If that
             // fails, it falls back to a shell start in the current, possibly elevated, context.
-            if (UnelevatedProcessLauncher.LaunchAsDesktopUser(InstalledExe) == false) {
+            if (UnelevatedProcessLauncher.LaunchAsDesktopUser(InstalledExe, string.Empty) == false) {
                 // Fall back to starting it in the current context.
                 Log?.Info("Launching '{0}' as the desktop user failed - starting it in the current context.", InstalledExe);
 
