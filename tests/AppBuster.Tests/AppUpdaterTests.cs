@@ -1,6 +1,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
-using MelsaRa.Shared.Lib.Base.Settings;
+using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.Shared.Lib.Install;
 using UpdateFeedStandIn;
 
@@ -16,7 +16,8 @@ public sealed class AppUpdaterTests : IDisposable
   private readonly string _Staging;
   private readonly string _StartLog;
   private readonly FeedServer _Server;
-  private readonly TestUpdateSettings _Settings = new();
+  // The program hands its own settings to the updater.
+  private readonly UserSettings _Settings = new();
   private int _Persisted;
 
   public AppUpdaterTests()
@@ -33,13 +34,6 @@ public sealed class AppUpdaterTests : IDisposable
   {
     _Server.Dispose();
     Directory.Delete(_Root, true);
-  }
-
-  private sealed class TestUpdateSettings : IUpdateSettings
-  {
-    public DateTime? LastUpdateCheckUtc { get; set; }
-    public string? UpdateAvailableVersion { get; set; }
-    public bool UpdateCheckEnabled { get; set; } = true;
   }
 
   private AppUpdater CreateUpdater(bool suppressed = false, Uri? feed = null) => new(new AppUpdateContext
