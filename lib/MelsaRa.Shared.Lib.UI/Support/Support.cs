@@ -187,14 +187,12 @@ public static class ClipboardEx
   }
 
   /// <summary>
-  /// Hands a text too long for the clipboard to Notepad through a file in the temp folder
-  /// (deleted once Notepad has read it, when asked).
+  /// Hands a text to Notepad through the file (a bare name goes to the temp folder), deleted
+  /// once Notepad has read it when asked.
   /// </summary>
   public static void SendTextToNotepad(string text, string fileName, bool deleteFileAfterwards)
   {
-    var file = Path.Combine(Path.GetTempPath(), Path.GetFileName(fileName).Length > 0 ? Path.GetFileName(fileName) : "text.txt");
-    if (!file.EndsWith(".txt", StringComparison.OrdinalIgnoreCase))
-      file += ".txt";
+    var file = Path.IsPathRooted(fileName) ? fileName : Path.Combine(Path.GetTempPath(), fileName.Length > 0 ? fileName : "text.txt");
     File.WriteAllText(file, text);
     var notepad = Process.Start(new ProcessStartInfo("notepad.exe") { ArgumentList = { file }, UseShellExecute = false });
     if (deleteFileAfterwards && notepad != null)
