@@ -194,7 +194,8 @@ public partial class AppPackage
       Recommendation = recommendation,
       RecommendationReason = reason,
       IsDesktopApp = true,
-      IsInstalledForCurrentUser = product.IsPerUser,
+      // A program of the machine is installed for the user too; only a leftover is not.
+      IsInstalledForCurrentUser = kind != ComponentType.OrphanedDesktopApp,
       IsUninstallable = product.NoRemove && kind == ComponentType.DesktopApp,
       IsModifiable = !product.NoModify && !string.IsNullOrEmpty(product.ModifyPath) && kind == ComponentType.DesktopApp,
       ProductProperties = [product],

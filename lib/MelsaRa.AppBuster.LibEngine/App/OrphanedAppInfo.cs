@@ -25,6 +25,7 @@ public class OrphanedAppInfo(string resourceKeyPrefix, OrphanedAppConfidence con
     ("acrobat", "Orphaned_AdobeAcrobatReaderDC", OrphanedAppConfidence.Medium),
     ("acrord", "Orphaned_AdobeAcrobatReaderDC", OrphanedAppConfidence.Medium),
     ("iecompat", "Orphaned_WindowsIECompat", OrphanedAppConfidence.Medium),
+    ("windows_ie_ac_", "Orphaned_WindowsIECompat", OrphanedAppConfidence.High),
     ("internetexplorer", "Orphaned_WindowsIECompat", OrphanedAppConfidence.Low),
   ];
 

@@ -24,7 +24,7 @@ public static class LockedFile
   {
     if (Path.GetDirectoryName(fileName) is { Length: > 0 } folder)
       Directory.CreateDirectory(folder);
-    return new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.Read);
+    return new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.None);
   }
 }
 
