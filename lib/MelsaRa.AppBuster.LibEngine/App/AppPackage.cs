@@ -216,7 +216,6 @@ public partial class AppPackage
       ScanIdentity = "orphan:" + moniker,
       ComponentType = ComponentType.OrphanedApp,
       OrphanedClassification = classification,
-      _DataFolder = null,
       _OrphanRegistryKey = registryKeyPath,
     };
   }

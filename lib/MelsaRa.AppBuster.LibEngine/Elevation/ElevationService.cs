@@ -92,9 +92,9 @@ public sealed class NamedPipeElevationService(string executablePath) : IElevatio
   private const int ERROR_CANCELLED = 1223;
 
   /// <summary>
-  /// How long the broker may take to connect.
+  /// How long the broker may take to connect (the user answers the elevation prompt meanwhile).
   /// </summary>
-  internal TimeSpan ConnectTimeout { get; set; } = TimeSpan.FromSeconds(60);
+  private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(60);
 
   private readonly SemaphoreSlim _Lock = new(1, 1);
   private NamedPipeServerStream? _Pipe;

@@ -43,10 +43,6 @@ public partial class ProductBuilder
     /// Updates and hotfixes name the product they belong to.
     /// </summary>
     public string? ParentKeyName { get; init; }
-    /// <summary>
-    /// The entry is in the user's hive (HKCU), not the machine's.
-    /// </summary>
-    public bool IsPerUser { get; init; }
   }
 
   [GeneratedRegex(@"/[XxIi]\s*(\{[0-9A-Fa-f]{8}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{12}\})")]
@@ -108,7 +104,6 @@ public partial class ProductBuilder
             NoRemove = IsSet(entry.GetValue("NoRemove")),
             SystemComponent = IsSet(entry.GetValue("SystemComponent")),
             ParentKeyName = entry.GetValue("ParentKeyName") as string,
-            IsPerUser = hive == RegistryHive.CurrentUser,
           });
         }
         catch (Exception)
