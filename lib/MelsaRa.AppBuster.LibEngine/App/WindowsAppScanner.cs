@@ -20,7 +20,8 @@ internal static class WindowsAppScanner
 
   /// <summary>
   /// One AppPackage per package family: the user's packages; with administrator rights also the
-  /// packages of other users, the staged ones and the provisioned ones.
+  /// packages of other users and the staged ones (a provisioned one that the user lacks is
+  /// available for install).
   /// </summary>
   public static List<AppPackage> Scan(string? userSID, HashSet<string> installedFamilies)
   {
@@ -65,7 +66,6 @@ internal static class WindowsAppScanner
         Log?.Info("Package family {0} passed over: {1}", family.Key, ex.Message);
       }
     }
-    // Provisioned packages that no user has installed are still available for install.
     return result;
   }
 
