@@ -29,20 +29,20 @@ public static class CustomResourceManager
       InstallInto(a);
   }
 
+  /// <summary>
+  /// The generated classes are found by their embedded ".Properties.Resources.resources", so no
+  /// other type of the assembly is loaded at start-up.
+  /// </summary>
   private static void InstallInto(Assembly assembly)
   {
-    Type?[] types;
-    try { types = assembly.GetTypes(); }
-    catch (ReflectionTypeLoadException ex) { types = ex.Types; }
-
-    foreach (var type in types)
+    const string Suffix = ".Properties.Resources.resources";
+    foreach (var resource in assembly.GetManifestResourceNames().Where(r => r.EndsWith(Suffix, StringComparison.Ordinal)))
     {
-      if (type is null || type.Name != "Resources" || type.Namespace?.EndsWith(".Properties", StringComparison.Ordinal) != true)
-        continue;
-      var field = type.GetField("resourceMan", BindingFlags.Static | BindingFlags.NonPublic);
+      var baseName = resource[..^".resources".Length];
+      var field = assembly.GetType(baseName)?.GetField("resourceMan", BindingFlags.Static | BindingFlags.NonPublic);
       if (field is null || field.FieldType != typeof(ResourceManager) || field.GetValue(null) != null)
         continue;
-      field.SetValue(null, new ReplacingResourceManager(type.FullName!, assembly));
+      field.SetValue(null, new ReplacingResourceManager(baseName, assembly));
     }
   }
 
