@@ -56,7 +56,7 @@ internal static class WindowsAppScanner
     {
       try
       {
-        var packages = family.OrderByDescending(p => installedFamilies.Contains(p.Id.FamilyName)).ToList();
+        var packages = family.ToList();
         var users = packages.SelectMany(p => usersByFullName.GetValueOrDefault(p.Id.FullName) ?? []).Distinct().ToList();
         var facts = ReadFacts(packages, users, installedFamilies.Contains(family.Key), provisioned.Contains(family.Key), UserRole.IsAdministrator);
         result.Add(AppPackage.FromWindowsPackage(facts, packages));
