@@ -190,10 +190,10 @@ public class SupportText
 public static class StringEx
 {
   /// <summary>
-  /// The singular text for a count of one, else the plural; the caller fills in any placeholders.
+  /// The singular text for a count of one, else the plural, with the count filled in as {0}.
   /// </summary>
   public static string DecideOnCount1orN(int count, string text1, string textN) =>
-    count == 1 ? text1 : textN;
+    string.Format(count == 1 ? text1 : textN, count);
 }
 
 /// <summary>

@@ -29,7 +29,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Controls
     {
       _Title.Text = IsNoPackagesHint ? Properties.Resources.MainWindow_NoPackagesFoundControl_Title : Properties.Resources.MainWindow_InitAppPackagesList_Title;
       _Text.Text = IsNoPackagesHint
-        ? Properties.Resources.MainWindow_NoPackagesFoundControl_Text.Replace("{appName}", Properties.Resources.ApplicationName)
+        ? Properties.Resources.MainWindow_NoPackagesFoundControl_Text
         : Properties.Resources.MainWindow_InitAppPackagesList_Text;
       _Progress.Visibility = IsNoPackagesHint ? Visibility.Collapsed : Visibility.Visible;
     }
