@@ -843,7 +843,7 @@ public class AppPackageListVM : ObservableCollection<AppPackageVM>
         {
             InvokeOnGrid(g =>
             {
-                foreach (AppPackageVM p in this.SelectablePackages.Where(p => recommendation.HasFlag(p.Recommendation)))
+                foreach (AppPackageVM p in this.SelectablePackages.Where(p => p.Recommendation != RecommendationType.None && recommendation.HasFlag(p.Recommendation)))
                 {
                     if (value)
                     {

@@ -37,7 +37,8 @@ public class AppScanRulesTests
 
     Assert.Equal(ComponentType.FrameworkComponent, AppPackage.FromWindowsPackage(facts with { IsFramework = true }).ComponentType);
     Assert.Equal(ComponentType.SystemComponent, AppPackage.FromWindowsPackage(facts with { IsSystem = true }).ComponentType);
-    Assert.Equal(ComponentType.StoreApp, AppPackage.FromWindowsPackage(facts with { IsStore = true }).ComponentType);
+    // Store-signed apps are ordinary Windows apps, which the installed views list.
+    Assert.Equal(ComponentType.WindowsApp, AppPackage.FromWindowsPackage(facts with { IsStore = true }).ComponentType);
 
     var staged = AppPackage.FromWindowsPackage(facts with { InstalledForUser = false, Users = [] });
     Assert.Equal(ComponentType.StagedRemnant, staged.ComponentType);
@@ -113,31 +114,69 @@ public class AppScanRulesTests
   }
 
   [Fact]
-  public void FileSizeCache_IsSavedAndReadBack()
+  public void ProgramPresence_FollowsTheFolderOrTheUninstaller()
   {
-    var root = Directory.CreateTempSubdirectory("ab-size-").FullName;
-    var folder = Directory.CreateDirectory(Path.Combine(root, "app")).FullName;
+    var folder = Directory.CreateTempSubdirectory("ab-present-").FullName;
+    try
+    {
+      bool Present(string? location, string? uninstall) =>
+        WindowsAppScanner.IsProgramPresent(new ProductBuilder.ProductProperties { InstallLocation = location, UninstallString = uninstall });
+
+      Assert.True(Present(folder, null));
+      Assert.False(Present(Path.Combine(folder, "gone"), null));
+      Assert.False(Present(null, $"\"{Path.Combine(folder, "unins000.exe")}\" /SILENT"));
+      Assert.True(Present(null, "MsiExec.exe /X{23170F69-40C1-2702-2408-000001000000}"));
+      // A name without a folder is started from the PATH (ClickOnce, scripts).
+      Assert.True(Present(null, "rundll32.exe dfshim.dll,ShArpMaintain Tool.application, Culture=neutral"));
+      Assert.True(Present(null, "cmd /c del tool.ini"));
+    }
+    finally
+    {
+      Directory.Delete(folder, true);
+    }
+  }
+
+  [Fact]
+  public void UninstallEntry_Of32BitView_KeepsItsOwnPath()
+  {
+    const string key = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Tool";
+
+    Assert.Equal(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\Tool",
+      ProductBuilder.KeyPathInView(key, Microsoft.Win32.RegistryView.Registry32, is64BitWindows: true));
+    Assert.Equal(key, ProductBuilder.KeyPathInView(key, Microsoft.Win32.RegistryView.Registry64, is64BitWindows: true));
+    Assert.Equal(key, ProductBuilder.KeyPathInView(key, Microsoft.Win32.RegistryView.Registry32, is64BitWindows: false));
+  }
+
+  [Fact]
+  public void FileSizeCache_SumsAgainWhatCouldHaveChanged()
+  {
+    var folder = Directory.CreateTempSubdirectory("ab-size-").FullName;
     try
     {
       File.WriteAllBytes(Path.Combine(folder, "a.bin"), new byte[1000]);
       Directory.CreateDirectory(Path.Combine(folder, "sub"));
-      File.WriteAllBytes(Path.Combine(folder, "sub", "b.bin"), new byte[234]);
-      FileSizeCache.FileName = Path.Combine(root, "cache", "sizes.tsv");
+      void ChangeDeeperDown(int bytes)
+      {
+        // A file below a subfolder changes; the top folder's time stays as it was.
+        var stamp = Directory.GetLastWriteTimeUtc(folder);
+        File.WriteAllBytes(Path.Combine(folder, "sub", "b.bin"), new byte[bytes]);
+        Directory.SetLastWriteTimeUtc(folder, stamp);
+      }
 
-      Assert.Equal(1234, FileSizeCache.GetFolderSize(folder));
-      FileSizeCache.Save();
+      ChangeDeeperDown(234);
+      Assert.Equal(1234, FileSizeCache.GetFolderSize(folder, "1.0"));
+      ChangeDeeperDown(10);
+      Assert.Equal(1234, FileSizeCache.GetFolderSize(folder, "1.0"));
+      Assert.Equal(1010, FileSizeCache.GetFolderSize(folder, "1.1"));
 
-      // The next run reads the file: a folder whose time is unchanged is not summed again.
-      FileSizeCache.Reset();
-      var stamp = Directory.GetLastWriteTimeUtc(folder);
-      File.WriteAllBytes(Path.Combine(folder, "sub", "b.bin"), new byte[10]);
-      Directory.SetLastWriteTimeUtc(folder, stamp);
-      Assert.Equal(1234, FileSizeCache.GetFolderSize(folder));
-      Assert.Contains(folder, File.ReadAllText(FileSizeCache.FileName));
+      // A data folder has no version: it is summed each time.
+      Assert.Equal(1010, FileSizeCache.GetFolderSize(folder));
+      ChangeDeeperDown(50);
+      Assert.Equal(1050, FileSizeCache.GetFolderSize(folder));
     }
     finally
     {
-      Directory.Delete(root, true);
+      Directory.Delete(folder, true);
     }
   }
 }

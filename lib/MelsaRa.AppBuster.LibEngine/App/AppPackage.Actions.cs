@@ -139,10 +139,28 @@ public partial class AppPackage
   private static void RegisterForUser(string familyName)
   {
     var operation = new PackageManager().RegisterPackageByFamilyNameAsync(familyName, null, DeploymentOptions.None, null, null);
-    var result = operation.AsTask().GetAwaiter().GetResult();
-    if (result.ExtendedErrorCode != null)
-      throw new PackageInstallFailedException(result.ErrorText, result.ExtendedErrorCode.HResult,
-        result.ExtendedErrorCode.HResult == unchecked((int)0x80073CF1)); // ERROR_INSTALL_PACKAGE_NOT_FOUND
+    var (error, hresult) = Outcome(operation);
+    if (hresult != 0)
+      throw new PackageInstallFailedException(error, hresult,
+        hresult == unchecked((int)0x80073CF1)); // ERROR_INSTALL_PACKAGE_NOT_FOUND
+  }
+
+  /// <summary>
+  /// The error text and HResult of a deployment, HResult 0 when it succeeded: a failed deployment
+  /// either reports them in its result or throws them when awaited.
+  /// </summary>
+  [SupportedOSPlatform("windows10.0.19041.0")]
+  private static (string Error, int HResult) Outcome(Windows.Foundation.IAsyncOperationWithProgress<DeploymentResult, DeploymentProgress> operation)
+  {
+    try
+    {
+      var result = operation.AsTask().GetAwaiter().GetResult();
+      return (result.ErrorText, result.ExtendedErrorCode?.HResult ?? 0);
+    }
+    catch (Exception ex)
+    {
+      return (ex.Message, ex.HResult);
+    }
   }
 
   /// <summary>
@@ -271,15 +289,15 @@ public partial class AppPackage
     {
       var operation = manager.RemovePackageAsync(fullName, options);
       operation.Progress = (_, p) => progress?.Report(new AppActionProgress((int)p.percentage, fullName));
-      var result = operation.AsTask().GetAwaiter().GetResult();
-      if (result.ExtendedErrorCode != null)
-        throw new PackageRemovalFailedException(result.ErrorText, result.ExtendedErrorCode.HResult);
+      var (error, hresult) = Outcome(operation);
+      if (hresult != 0)
+        throw new PackageRemovalFailedException(error, hresult);
     }
     if (!string.IsNullOrEmpty(command.DeprovisionFamilyName))
     {
-      var result = manager.DeprovisionPackageForAllUsersAsync(command.DeprovisionFamilyName).AsTask().GetAwaiter().GetResult();
-      if (result.ExtendedErrorCode != null)
-        throw new PackageRemovalFailedException(result.ErrorText, result.ExtendedErrorCode.HResult);
+      var (error, hresult) = Outcome(manager.DeprovisionPackageForAllUsersAsync(command.DeprovisionFamilyName));
+      if (hresult != 0)
+        throw new PackageRemovalFailedException(error, hresult);
     }
   }
 
@@ -345,7 +363,8 @@ public partial class AppPackage
       return;
     using var hive = fullKeyPath[..separator].ToUpperInvariant() switch
     {
-      "HKEY_LOCAL_MACHINE" => Registry.LocalMachine,
+      // The 64-bit view, so a 32-bit entry's path (below WOW6432Node) names the key it was read from.
+      "HKEY_LOCAL_MACHINE" => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64),
       "HKEY_CURRENT_USER" => Registry.CurrentUser,
       "HKEY_USERS" => Registry.Users,
       _ => null,

@@ -94,7 +94,7 @@ public partial class AppPackage
   /// </summary>
   public void GetAllFileSizes()
   {
-    FileSizeApp = FileSizeCache.GetFolderSize(InstalledLocation);
+    FileSizeApp = FileSizeCache.GetFolderSize(InstalledLocation, VersionText);
     FileSizeData = FileSizeCache.GetFolderSize(_DataFolder);
   }
 
@@ -129,7 +129,6 @@ public partial class AppPackage
       { StatusOk: false } => ComponentType.DefectApp,
       { IsFramework: true } => ComponentType.FrameworkComponent,
       { IsSystem: true } => ComponentType.SystemComponent,
-      { IsStore: true } => ComponentType.StoreApp,
       _ => ComponentType.WindowsApp,
     };
     var (recommendation, reason) = Recommendations.Find(facts.FamilyName, facts.Publisher);

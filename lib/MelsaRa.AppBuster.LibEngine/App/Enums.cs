@@ -8,11 +8,10 @@ namespace MelsaRa.AppBuster.LibEngine.App;
 public enum ComponentType
 {
   None = 0,
-  /// <summary>A Windows app (package) that is neither from the Store nor part of Windows.</summary>
+  /// <summary>A Windows app (package) that is not part of Windows, Store-signed or not.</summary>
   WindowsApp = 1 << 0,
   /// <summary>A desktop program from the Uninstall keys.</summary>
   DesktopApp = 1 << 1,
-  /// <summary>A Windows app from the Microsoft Store.</summary>
   StoreApp = 1 << 2,
   SystemComponent = 1 << 3,
   FrameworkComponent = 1 << 4,
@@ -26,7 +25,6 @@ public enum ComponentType
   DefectApp = 1 << 8,
   /// <summary>A package that is staged on the machine but installed for no user.</summary>
   StagedRemnant = 1 << 9,
-  OrphanedDevice = 1 << 10,
 
   AppX = WindowsApp,
   Desktop = DesktopApp,
@@ -40,8 +38,10 @@ public enum ComponentType
   Orphaned = OrphanedApp,
   OrphanedMachineLevel = OrphanedDesktopApp,
   StagedRemnantApp = StagedRemnant,
+  /// <summary>Staged on the device for no user: a leftover that the Orphaned view lists.</summary>
+  OrphanedDevice = StagedRemnant,
 
-  All = (1 << 11) - 1,
+  All = (1 << 10) - 1,
 }
 
 [Flags]

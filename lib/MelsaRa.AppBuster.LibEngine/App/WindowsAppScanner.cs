@@ -179,6 +179,10 @@ internal static class WindowsAppScanner
     var executable = command.StartsWith('"')
       ? command[1..].Split('"')[0]
       : command[..(command.IndexOf(".exe", StringComparison.OrdinalIgnoreCase) is var i and >= 0 ? i + 4 : command.Length)];
+    // A name without a folder (rundll32.exe dfshim.dll,…, cmd, powershell) is started from the
+    // PATH: it counts as there.
+    if (executable.Split(' ')[0].IndexOfAny(['\\', '/', ':']) < 0)
+      return true;
     return File.Exists(Environment.ExpandEnvironmentVariables(executable));
   }
 
@@ -188,6 +192,10 @@ internal static class WindowsAppScanner
   public static List<AppPackage> ScanOrphanedProfiles(string? userSID, HashSet<string> installedFamilies)
   {
     var result = new List<AppPackage>();
+    // The user's own profiles are read through HKEY_CURRENT_USER, so removing them needs no
+    // elevation.
+    if (userSID == System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value)
+      userSID = null;
     var keyPath = string.IsNullOrEmpty(userSID) ? $@"Software\Classes\{AppContainerMappings}" : $@"{userSID}_Classes\{AppContainerMappings}";
     using var mappings = (string.IsNullOrEmpty(userSID) ? Registry.CurrentUser : Registry.Users).OpenSubKey(keyPath, false);
     if (mappings == null)

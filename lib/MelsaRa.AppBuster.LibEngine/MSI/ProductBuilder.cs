@@ -82,7 +82,7 @@ public partial class ProductBuilder
           using var entry = uninstall.OpenSubKey(name, false);
           if (entry?.GetValue("DisplayName") is not string { Length: > 0 } displayName)
             continue;
-          var sourceKeyPath = entry.Name;
+          var sourceKeyPath = KeyPathInView(entry.Name, view, Environment.Is64BitOperatingSystem);
           // The 64- and 32-bit views show the same key on 32-bit Windows.
           if (products.Any(p => p.SourceKeyPath == sourceKeyPath))
             continue;
@@ -113,6 +113,19 @@ public partial class ProductBuilder
       }
     }
     return products;
+  }
+
+  /// <summary>
+  /// The path of a key as read through <paramref name="view"/>: on 64-bit Windows the 32-bit view's
+  /// keys lie below WOW6432Node, which RegistryKey.Name leaves out.
+  /// </summary>
+  internal static string KeyPathInView(string keyName, RegistryView view, bool is64BitWindows)
+  {
+    const string Software = @"\SOFTWARE\";
+    var at = keyName.IndexOf(Software, StringComparison.OrdinalIgnoreCase);
+    return view == RegistryView.Registry32 && is64BitWindows && at >= 0
+      ? keyName.Insert(at + Software.Length, @"WOW6432Node\")
+      : keyName;
   }
 
   private static bool IsSet(object? value) => value is int i ? i != 0 : value is string s && s.Trim() == "1";

@@ -4,12 +4,13 @@ using System.Globalization;
 namespace MelsaRa.AppBuster.LibEngine.Support;
 
 /// <summary>
-/// Folder sizes, kept with the folder's last write time so that an unchanged folder is not summed
-/// again; Save writes them to a file in the program's local data folder, which the next run reads.
+/// Sizes of programs' folders, kept with the program's version and the folder's last write time so
+/// that an unchanged program is not summed again; Save writes them to a file in the program's local
+/// data folder, which the next run reads.
 /// </summary>
 public static class FileSizeCache
 {
-  private static readonly ConcurrentDictionary<string, (long Size, long Stamp)> Sizes = new(StringComparer.OrdinalIgnoreCase);
+  private static readonly ConcurrentDictionary<string, (long Size, string Stamp)> Sizes = new(StringComparer.OrdinalIgnoreCase);
   private static bool _Loaded;
   private static readonly object LoadLock = new();
 
@@ -20,23 +21,26 @@ public static class FileSizeCache
   public static string FileName { get; set; } = DefaultFileName();
 
   /// <summary>
-  /// The size of all files below the folder, from the cache while the folder is unchanged; 0 for
-  /// a folder that is not there.
+  /// The size of all files below the folder; 0 for a folder that is not there. A program's folder
+  /// (<paramref name="version"/> given) comes from the cache while the version and the folder's
+  /// last write time are unchanged, as a program changes its files with its version. Any other
+  /// folder (data) is summed each time: a change deeper down leaves the folder's time as it is.
   /// </summary>
-  public static long GetFolderSize(string? folder)
+  public static long GetFolderSize(string? folder, string? version = null)
   {
     if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
       return 0;
     EnsureLoaded();
-    var stamp = Directory.GetLastWriteTimeUtc(folder).Ticks;
-    if (Sizes.TryGetValue(folder, out var cached) && cached.Stamp == stamp)
+    var stamp = $"{version}|{Directory.GetLastWriteTimeUtc(folder).Ticks.ToString(CultureInfo.InvariantCulture)}";
+    if (version != null && Sizes.TryGetValue(folder, out var cached) && cached.Stamp == stamp)
       return cached.Size;
 
     long size = 0;
     var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint };
     foreach (var file in new DirectoryInfo(folder).EnumerateFiles("*", options))
       size += file.Length;
-    Sizes[folder] = (size, stamp);
+    if (version != null)
+      Sizes[folder] = (size, stamp);
     return size;
   }
 
@@ -46,7 +50,7 @@ public static class FileSizeCache
     if (Path.GetDirectoryName(FileName) is { Length: > 0 } folder)
       Directory.CreateDirectory(folder);
     File.WriteAllLines(FileName, Sizes.Select(s =>
-      string.Join('\t', s.Value.Size.ToString(CultureInfo.InvariantCulture), s.Value.Stamp.ToString(CultureInfo.InvariantCulture), s.Key)));
+      string.Join('\t', s.Value.Size.ToString(CultureInfo.InvariantCulture), s.Value.Stamp, s.Key)));
   }
 
   private static void EnsureLoaded()
@@ -63,9 +67,8 @@ public static class FileSizeCache
         foreach (var line in File.ReadLines(FileName))
         {
           var parts = line.Split('\t', 3);
-          if (parts.Length == 3 && long.TryParse(parts[0], CultureInfo.InvariantCulture, out var size)
-              && long.TryParse(parts[1], CultureInfo.InvariantCulture, out var stamp))
-            Sizes.TryAdd(parts[2], (size, stamp));
+          if (parts.Length == 3 && long.TryParse(parts[0], CultureInfo.InvariantCulture, out var size))
+            Sizes.TryAdd(parts[2], (size, parts[1]));
         }
       }
       catch (Exception)
