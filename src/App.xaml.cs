@@ -296,7 +296,7 @@ namespace MelsaRa.AppBuster.WinApp
             Updater = new AppUpdater(new AppUpdateContext
             {
                 ProductId = AppConfig.ProductID,
-                Settings = AppConfig.UserSettings,
+                Settings = () => AppConfig.UserSettings,
                 PersistSettings = () => AppConfig.SaveUserSettings(),
                 StagingDirectory = SharedGlobals.UpdateStagingPath,
                 // Fortress mode / BlueCon: no updates

@@ -1036,6 +1036,11 @@ namespace MelsaRa.AppBuster.WinApp
             {
                 gridControl.GridSelectionChanged += AppPackageDataGrid_SelectionChanged;
                 gridControl.GridMouseDoubleClick += AppPackageDataGrid_MouseDoubleClick;
+                gridControl.RowPropertiesClick += Toolbar_Properties_Click;
+                gridControl.RowUninstallClick += UninstallApps_Click;
+                gridControl.RowInstallClick += InstallApps_Click;
+                gridControl.RowUpdateClick += UpdateApps_Click;
+                gridControl.RowModifyClick += ModifyApp_Click;
             }
 
             CategoryGridEventsInitialized = true;
@@ -3355,7 +3360,7 @@ namespace MelsaRa.AppBuster.WinApp
                     SettingsBase.AppViewModeEnum.Dark => true,
                     SettingsBase.AppViewModeEnum.HighContrastBlack => true,
                     SettingsBase.AppViewModeEnum.FollowSystem => ResDictSwitch.IsDarkModeOnSystemEnabled,
-                    SettingsBase.AppViewModeEnum.FollowSystemInverted => ResDictSwitch.IsDarkModeOnSystemEnabled,
+                    SettingsBase.AppViewModeEnum.FollowSystemInverted => !ResDictSwitch.IsDarkModeOnSystemEnabled,
                     _ => false
                 };
             }

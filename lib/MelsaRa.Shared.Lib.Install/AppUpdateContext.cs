@@ -19,9 +19,10 @@ public class AppUpdateContext
   public Guid ProductId { get; set; }
 
   /// <summary>
-  /// Where the check records its time and the version it found; null records nothing.
+  /// Where the check records its time and the version it found: the settings that are live when
+  /// it runs, as the program may replace its settings object meanwhile; null records nothing.
   /// </summary>
-  public IUpdateSettings? Settings { get; set; }
+  public Func<IUpdateSettings?>? Settings { get; set; }
 
   /// <summary>
   /// Writes the settings after the updater changed them.

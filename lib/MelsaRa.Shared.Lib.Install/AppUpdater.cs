@@ -72,7 +72,7 @@ public class AppUpdater
   /// </summary>
   public Task CheckIfDueAsync()
   {
-    var settings = _Context.Settings;
+    var settings = _Context.Settings?.Invoke();
     if (Suppressed || settings?.UpdateCheckEnabled == false)
       return Task.CompletedTask;
     if (settings?.LastUpdateCheckUtc is { } last && DateTime.UtcNow - last < CheckInterval)
@@ -98,7 +98,7 @@ public class AppUpdater
       AvailableVersion = newer ? entry.ParsedVersion : null;
       LastError = null;
       LastOutcome = newer ? AppUpdateOutcome.UpdateAvailable : AppUpdateOutcome.UpToDate;
-      if (_Context.Settings is { } settings)
+      if (_Context.Settings?.Invoke() is { } settings)
       {
         settings.LastUpdateCheckUtc = DateTime.UtcNow;
         settings.UpdateAvailableVersion = AvailableVersion?.ToString();

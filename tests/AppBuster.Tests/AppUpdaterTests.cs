@@ -17,7 +17,7 @@ public sealed class AppUpdaterTests : IDisposable
   private readonly string _StartLog;
   private readonly FeedServer _Server;
   // The program hands its own settings to the updater.
-  private readonly UserSettings _Settings = new();
+  private UserSettings _Settings = new();
   private int _Persisted;
 
   public AppUpdaterTests()
@@ -39,7 +39,7 @@ public sealed class AppUpdaterTests : IDisposable
   private AppUpdater CreateUpdater(bool suppressed = false, Uri? feed = null) => new(new AppUpdateContext
   {
     ProductId = ProductId,
-    Settings = _Settings,
+    Settings = () => _Settings,
     PersistSettings = () => ++_Persisted > 0,
     StagingDirectory = _Staging,
     UpdatesSuppressed = () => suppressed,
@@ -93,6 +93,23 @@ public sealed class AppUpdaterTests : IDisposable
     Assert.Equal(new Version(1, 3, 1), updater.AvailableVersion);
     Assert.Equal("1.3.1", _Settings.UpdateAvailableVersion);
     Assert.True(updater.CanApplyAvailableUpdate);
+  }
+
+  [Fact]
+  public async Task SettingsReplacedBetweenChecks_GetTheSecondCheck()
+  {
+    PublishVersion("1.2");
+    var updater = CreateUpdater();
+    await updater.CheckNowAsync();
+    var before = _Settings;
+
+    // OK in the Settings dialog puts a copy in place of the live settings.
+    _Settings = MelsaRa.Shared.Lib.Base.Settings.SettingsEx.Clone(_Settings);
+    PublishVersion("1.3.1");
+    await updater.CheckNowAsync();
+
+    Assert.Equal("1.3.1", _Settings.UpdateAvailableVersion);
+    Assert.Null(before.UpdateAvailableVersion);
   }
 
   [Fact]

@@ -206,9 +206,10 @@ public class SingleInstance(Guid instanceGuid)
 
   /// <summary>
   /// True for the first instance, which then holds the mutex until DeInitialize. A later
-  /// instance gets false and, when asked, asks the first one's main window to come to the front.
+  /// instance gets false and, unless <paramref name="silent"/>, asks the first one's main window
+  /// to come to the front.
   /// </summary>
-  public bool IsFirstInstanceOfApplication(bool activateFirstInstance)
+  public bool IsFirstInstanceOfApplication(bool silent)
   {
     if (_Owned)
       return true;
@@ -222,7 +223,7 @@ public class SingleInstance(Guid instanceGuid)
       // The earlier instance ended without releasing it: this one is first now.
       _Owned = true;
     }
-    if (!_Owned && activateFirstInstance)
+    if (!_Owned && !silent)
       ActivateFirstInstance();
     return _Owned;
   }
