@@ -70,7 +70,10 @@ public class UiRulesTests
     Assert.Equal("Dark.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.Dark, false, false));
     Assert.Equal("Light.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.FollowSystem, false, false));
     Assert.Equal("Light.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.FollowSystemInverted, false, true));
-    Assert.Equal("HighContrast.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.HighContrastBlack, false, false));
+    // Each high-contrast choice has its own surface; Windows' own high contrast wins over any choice.
+    Assert.Equal("HighContrastBlack.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.HighContrastBlack, false, false));
+    Assert.Equal("HighContrastWhite.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.HighContrastWhite, false, true));
+    Assert.Equal("HighContrast.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.HighContrastBlack, true, false));
     Assert.Equal("HighContrast.xaml", ResDictSwitch.FileNameOf(SettingsBase.AppViewModeEnum.Light, true, false));
   }
 }
