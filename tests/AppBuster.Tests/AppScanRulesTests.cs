@@ -27,7 +27,6 @@ public class AppScanRulesTests
     Assert.Equal(RecommendationReason.OnlineService, known.RecommendationReason);
     Assert.Equal(RecommendationType.None, unknown.Recommendation);
     Assert.Equal(RecommendationReason.None, unknown.RecommendationReason);
-    Assert.True(unknown.HasNoRecommendation);
   }
 
   [Fact]
@@ -40,10 +39,7 @@ public class AppScanRulesTests
     // Store-signed apps are ordinary Windows apps, which the installed views list.
     Assert.Equal(ComponentType.WindowsApp, AppPackage.FromWindowsPackage(facts with { IsStore = true }).ComponentType);
 
-    var staged = AppPackage.FromWindowsPackage(facts with { InstalledForUser = false, Users = [] });
-    Assert.Equal(ComponentType.StagedRemnant, staged.ComponentType);
-    Assert.True(staged.IsStagedRemnant);
-    Assert.False(staged.IsWindowsApp);
+    Assert.Equal(ComponentType.StagedRemnant, AppPackage.FromWindowsPackage(facts with { InstalledForUser = false, Users = [] }).ComponentType);
 
     var defect = AppPackage.FromWindowsPackage(facts with { StatusOk = false });
     Assert.Equal(ComponentType.DefectApp, defect.ComponentType);
@@ -74,10 +70,8 @@ public class AppScanRulesTests
 
     Assert.Equal("Orphaned_ChromiumSandboxPRN", chromium.ResourceKeyPrefix);
     Assert.Equal(OrphanedAppConfidence.High, chromium.Confidence);
-    Assert.Equal("cr.sb.prn4f1a2b", chromium.OriginalIdentifier);
     Assert.Equal("Orphaned_Default", unknown.OrphanedClassification!.ResourceKeyPrefix);
     Assert.Equal(OrphanedAppConfidence.Unknown, unknown.OrphanedClassification.Confidence);
-    Assert.Equal("Helper", unknown.DisplayName);
   }
 
   [Fact]

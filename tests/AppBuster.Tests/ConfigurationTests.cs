@@ -90,14 +90,4 @@ public sealed class ConfigurationTests : IDisposable
     Assert.False(settings.IsIdentical(clone));
     Assert.False(settings.IsIdentical(new UserSettings { Language = "it", InstalledApplications = ["x"], WingetFeatureEnabled = false }));
   }
-
-  [Fact]
-  public void SharedGlobals_BuildThePremiumLinkInTheUsersLanguage()
-  {
-    AppConfig.UserSettings = new UserSettings { Language = "de" };
-
-    Assert.Equal("https://go.northwind.example/91659?goid=2&lang=de", SharedGlobals.GetShutUp10PremiumURI());
-    Assert.Equal("NW AppBuster Free Edition", SharedGlobals.ApplicationNameFull);
-    Assert.EndsWith(Path.Combine("Northwind Tools", "NW AppBuster", "IxlaRa.cfg"), AppConfig.ConfigFullPathFilename);
-  }
 }

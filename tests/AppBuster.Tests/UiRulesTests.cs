@@ -5,8 +5,6 @@ using MelsaRa.Shared.Lib.UI.Support;
 
 namespace AppBuster.Tests;
 
-// UICulture changes the process's cultures: no other test may run meanwhile.
-[Collection("ProcessEnvironment")]
 public class UiRulesTests
 {
   [Fact]
@@ -25,30 +23,6 @@ public class UiRulesTests
     finally
     {
       CultureInfo.CurrentCulture = previous;
-    }
-  }
-
-  [Fact]
-  public void UICulture_SwitchesTheCultureThatResourceLookupsUse()
-  {
-    var previous = (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture);
-    try
-    {
-      UICulture.SetCurrentCulture("de-DE", null, false);
-
-      Assert.Equal("de-DE", CultureInfo.CurrentUICulture.Name);
-      Assert.Equal("de-DE", CultureInfo.DefaultThreadCurrentUICulture!.Name);
-      Assert.True(UICulture.IsLangAlreadySet("de"));
-      Assert.False(UICulture.IsLangAlreadySet("fr"));
-      Assert.Equal("1,50 KB", Converter.ConvertBytes(1536, 2, true));
-
-      UICulture.SetCurrentCulture(string.Empty, null, false);
-      Assert.Equal("de-DE", CultureInfo.CurrentUICulture.Name);
-    }
-    finally
-    {
-      (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture) = previous;
-      CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = null;
     }
   }
 

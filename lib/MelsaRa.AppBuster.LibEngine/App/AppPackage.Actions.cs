@@ -35,7 +35,7 @@ public partial class AppPackage
   /// <summary>
   /// How long an uninstaller may run before the removal is reported as still running.
   /// </summary>
-  internal static TimeSpan UninstallerTimeout { get; set; } = TimeSpan.FromMinutes(30);
+  internal static TimeSpan UninstallerTimeout { get; } = TimeSpan.FromMinutes(30);
 
   private const int ERROR_SUCCESS_REBOOT_INITIATED = 1641;
   private const int ERROR_SUCCESS_REBOOT_REQUIRED = 3010;

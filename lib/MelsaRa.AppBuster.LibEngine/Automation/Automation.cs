@@ -10,11 +10,15 @@ public interface IUpdateScheduler;
 public class NullUpdateScheduler : IUpdateScheduler;
 
 /// <summary>
-/// Update runs through Windows' task scheduler for the program at the given path.
+/// The update scheduler of a program with a known executable; it schedules no runs (the updater
+/// checks while the program is open).
 /// </summary>
-public class TaskSchedulerUpdateScheduler(string executablePath) : IUpdateScheduler
+public class TaskSchedulerUpdateScheduler : IUpdateScheduler
 {
-  private readonly string _ExecutablePath = executablePath;
+  /// <param name="executablePath">The program's path, which the caller hands in.</param>
+  public TaskSchedulerUpdateScheduler(string executablePath)
+  {
+  }
 }
 
 /// <summary>

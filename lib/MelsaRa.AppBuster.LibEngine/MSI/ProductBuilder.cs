@@ -30,7 +30,6 @@ public partial class ProductBuilder
     public string? UninstallString { get; init; }
     public string? QuietUninstallString { get; init; }
     public string? ModifyPath { get; init; }
-    public string? DisplayIcon { get; init; }
     public string? AboutLink { get; init; }
     public string? HelpLink { get; init; }
     public bool NoModify { get; init; }
@@ -97,7 +96,6 @@ public partial class ProductBuilder
             UninstallString = entry.GetValue("UninstallString") as string,
             QuietUninstallString = entry.GetValue("QuietUninstallString") as string,
             ModifyPath = entry.GetValue("ModifyPath") as string,
-            DisplayIcon = entry.GetValue("DisplayIcon") as string,
             AboutLink = entry.GetValue("URLInfoAbout") as string,
             HelpLink = entry.GetValue("HelpLink") as string,
             NoModify = IsSet(entry.GetValue("NoModify")),

@@ -18,7 +18,7 @@ public static class FileSizeCache
   /// The cache file (default: the program's folder under the local application data, named after
   /// its company and product).
   /// </summary>
-  public static string FileName { get; set; } = DefaultFileName();
+  public static string FileName { get; } = DefaultFileName();
 
   /// <summary>
   /// The size of all files below the folder; 0 for a folder that is not there. A program's folder
@@ -75,18 +75,6 @@ public static class FileSizeCache
       {
         // A damaged cache is rebuilt.
       }
-    }
-  }
-
-  /// <summary>
-  /// For tests: forget what is in memory, so the next call reads the file again.
-  /// </summary>
-  internal static void Reset()
-  {
-    lock (LoadLock)
-    {
-      Sizes.Clear();
-      _Loaded = false;
     }
   }
 

@@ -33,8 +33,6 @@ public class Log
   private string _Prefix = string.Empty;
   private LogLevel _Level = LogLevel.Info;
 
-  public string? FileName { get; private set; }
-
   /// <summary>
   /// Opens the log file. <paramref name="append"/> keeps the lines of earlier runs; otherwise
   /// <paramref name="overwrite"/> starts the file anew, and without either an existing file is
@@ -54,7 +52,6 @@ public class Log
 
       var stream = new FileStream(fileName, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
       _Writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
-      FileName = fileName;
       _Prefix = prefix;
       _Level = logLevel;
     }

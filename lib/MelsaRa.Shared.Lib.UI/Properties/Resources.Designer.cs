@@ -126,12 +126,6 @@ namespace MelsaRa.Shared.Lib.UI.Properties {
             }
         }
         
-        public static string About_Status_None {
-            get {
-                return ResourceManager.GetString("About_Status_None", resourceCulture);
-            }
-        }
-        
         public static string About_Status_Portable {
             get {
                 return ResourceManager.GetString("About_Status_Portable", resourceCulture);
@@ -393,36 +387,6 @@ namespace MelsaRa.Shared.Lib.UI.Properties {
         public static string Settings_ViewMode_Light {
             get {
                 return ResourceManager.GetString("Settings_ViewMode_Light", resourceCulture);
-            }
-        }
-        
-        public static string TitleBar_Close {
-            get {
-                return ResourceManager.GetString("TitleBar_Close", resourceCulture);
-            }
-        }
-        
-        public static string TitleBar_Help {
-            get {
-                return ResourceManager.GetString("TitleBar_Help", resourceCulture);
-            }
-        }
-        
-        public static string TitleBar_Maximize {
-            get {
-                return ResourceManager.GetString("TitleBar_Maximize", resourceCulture);
-            }
-        }
-        
-        public static string TitleBar_Minimize {
-            get {
-                return ResourceManager.GetString("TitleBar_Minimize", resourceCulture);
-            }
-        }
-        
-        public static string TitleBar_Restore {
-            get {
-                return ResourceManager.GetString("TitleBar_Restore", resourceCulture);
             }
         }
         
