@@ -30,17 +30,23 @@ public static class FileSizeCache
   {
     if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
       return 0;
+    if (version == null)
+      return SumFolder(folder);
     EnsureLoaded();
     var stamp = $"{version}|{Directory.GetLastWriteTimeUtc(folder).Ticks.ToString(CultureInfo.InvariantCulture)}";
-    if (version != null && Sizes.TryGetValue(folder, out var cached) && cached.Stamp == stamp)
+    if (Sizes.TryGetValue(folder, out var cached) && cached.Stamp == stamp)
       return cached.Size;
+    var size = SumFolder(folder);
+    Sizes[folder] = (size, stamp);
+    return size;
+  }
 
+  private static long SumFolder(string folder)
+  {
     long size = 0;
     var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint };
     foreach (var file in new DirectoryInfo(folder).EnumerateFiles("*", options))
       size += file.Length;
-    if (version != null)
-      Sizes[folder] = (size, stamp);
     return size;
   }
 
