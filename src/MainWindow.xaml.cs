@@ -1285,7 +1285,6 @@ namespace MelsaRa.AppBuster.WinApp
             }
             else
             {
-                BatchBarFrame.Visibility = Visibility.Collapsed;
                 BatchActionBar.Visibility = Visibility.Collapsed;
                 // the filter/sort panel returns exactly when the bar goes away
                 FilterSortPanel.Visibility = Visibility.Visible;

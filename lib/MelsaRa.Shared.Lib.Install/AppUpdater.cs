@@ -35,6 +35,13 @@ public class AppUpdater
     _Context = context;
     if (_JustUpdatedTo != null)
       LastOutcome = AppUpdateOutcome.Updated;
+    // A version that a check recorded before this installation reached it is offered no more.
+    if (_Context.Settings?.Invoke() is { } settings && Version.TryParse(settings.UpdateAvailableVersion, out var recorded)
+      && Normalize(recorded) <= Normalize(InstalledVersion))
+    {
+      settings.UpdateAvailableVersion = null;
+      _Context.PersistSettings?.Invoke();
+    }
   }
 
   /// <summary>

@@ -113,6 +113,20 @@ public sealed class AppUpdaterTests : IDisposable
   }
 
   [Fact]
+  public void RecordedVersion_NoLongerNewerAfterAnUpdate_IsCleared()
+  {
+    _Settings.UpdateAvailableVersion = "1.3";
+    CreateUpdater();
+    Assert.Equal("1.3", _Settings.UpdateAvailableVersion);
+
+    // the program now runs the recorded version
+    _Settings.UpdateAvailableVersion = "1.2.0";
+    CreateUpdater();
+    Assert.Null(_Settings.UpdateAvailableVersion);
+    Assert.Equal(1, _Persisted);
+  }
+
+  [Fact]
   public async Task DueCheck_IsSkipped_WhenSuppressedDisabledOrNotYetDue()
   {
     PublishVersion("2.0");

@@ -164,7 +164,8 @@ public partial class AppPackage
   }
 
   /// <summary>
-  /// Starts the program's modify (change) command.
+  /// Starts the program's modify (change) command. A declined elevation prompt ends it quietly;
+  /// a command that does not start is logged.
   /// </summary>
   public void Modify()
   {
@@ -172,7 +173,18 @@ public partial class AppPackage
     if (string.IsNullOrEmpty(command))
       return;
     var (file, arguments) = SplitCommand(command);
-    Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = true })?.Dispose();
+    try
+    {
+      Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = true })?.Dispose();
+    }
+    catch (Win32Exception ex) when (ex.NativeErrorCode == ERROR_CANCELLED)
+    {
+      // the user declined the elevation prompt
+    }
+    catch (Exception ex)
+    {
+      Log?.Warning("Modify command of '{0}' did not start: {1}", DisplayName, ex.Message);
+    }
   }
 
   private void RunUninstaller(IProgress<AppActionProgress>? progress)
@@ -272,7 +284,9 @@ public partial class AppPackage
         throw new InstalledForAnotherUserException($"'{DisplayName}' is installed for another user.", UserNameOf(otherUser));
       throw new ScopeNotApplicableException($"'{DisplayName}' is not installed for the current user.");
     }
-    RemovePackages(new RemovePackageCommand { PackageFullNames = Packages.Select(p => p.Id.FullName).ToList() }, progress, forAllUsers: false);
+    // Only this user's packages: another user's version of the family cannot be removed for this user.
+    var own = new PackageManager().FindPackagesForUser(string.Empty, Packages[0].Id.FamilyName).Where(p => !p.IsResourcePackage);
+    RemovePackages(new RemovePackageCommand { PackageFullNames = own.Select(p => p.Id.FullName).ToList() }, progress, forAllUsers: false);
     IsInstalledForCurrentUser = false;
   }
 
