@@ -116,6 +116,7 @@ public class InfoPanelControl : UserControl
     panel.Children.Add(_Text);
     _Border.Child = panel;
     Content = _Border;
+    Loaded += (_, _) => UpdateLook();
     UpdateLook();
   }
 
@@ -133,15 +134,26 @@ public class InfoPanelControl : UserControl
 
   private void UpdateLook()
   {
-    var (glyph, background, stroke) = Status switch
+    var (glyph, background, stroke, lightBackground, lightStroke) = Status switch
     {
-      InfoPanelStatus.Warning => ("\uE7BA", "InfoPanelWarningBrush", "InfoPanelWarningStrokeBrush"),
-      InfoPanelStatus.Error => ("\uEA39", "InfoPanelErrorBrush", "InfoPanelErrorStrokeBrush"),
-      _ => ("\uE946", "InfoPanelInfoBrush", "InfoPanelInfoStrokeBrush"),
+      InfoPanelStatus.Warning => ("\uE7BA", "InfoPanelWarningBrush", "InfoPanelWarningStrokeBrush", Color.FromRgb(0xFF, 0xF4, 0xCE), Color.FromRgb(0xF0, 0xD7, 0x7A)),
+      InfoPanelStatus.Error => ("\uEA39", "InfoPanelErrorBrush", "InfoPanelErrorStrokeBrush", Color.FromRgb(0xFD, 0xE7, 0xE9), Color.FromRgb(0xF1, 0xB8, 0xBE)),
+      _ => ("\uE946", "InfoPanelInfoBrush", "InfoPanelInfoStrokeBrush", Color.FromRgb(0xF0, 0xF6, 0xFC), Color.FromRgb(0xC7, 0xDD, 0xF2)),
     };
     _Glyph.Text = glyph;
-    _Border.SetResourceReference(Border.BackgroundProperty, background);
-    _Border.SetResourceReference(Border.BorderBrushProperty, stroke);
+    SetBrush(Border.BackgroundProperty, background, lightBackground);
+    SetBrush(Border.BorderBrushProperty, stroke, lightStroke);
+  }
+
+  /// <summary>
+  /// The theme's brush; a light one in a window without a theme.
+  /// </summary>
+  private void SetBrush(DependencyProperty property, string key, Color light)
+  {
+    if (TryFindResource(key) != null)
+      _Border.SetResourceReference(property, key);
+    else
+      _Border.SetValue(property, new SolidColorBrush(light));
   }
 }
 

@@ -6,8 +6,8 @@ using System.Windows.Media.Imaging;
 namespace MelsaRa.Shared.Lib.UI.Dialogs;
 
 /// <summary>
-/// The base of the library's dialogs: a plain window that takes the theme from the application's
-/// resources (see ResDictSwitch) and centres on the program's main window.
+/// The base of the library's dialogs: a plain window that takes the theme dictionaries of the
+/// program's main window and centres on it.
 /// </summary>
 public class DialogWindow : Window
 {
@@ -20,10 +20,15 @@ public class DialogWindow : Window
     SetResourceReference(BackgroundProperty, "WindowBackgroundBrush");
     SetResourceReference(ForegroundProperty, "WindowForegroundBrush");
     var main = Application.Current?.MainWindow;
-    if (main != null && !ReferenceEquals(main, this) && main.IsVisible)
+    if (main != null && !ReferenceEquals(main, this))
     {
-      Owner = main;
-      WindowStartupLocation = WindowStartupLocation.CenterOwner;
+      foreach (var dictionary in main.Resources.MergedDictionaries.Where(d => d.Source != null))
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = dictionary.Source });
+      if (main.IsVisible)
+      {
+        Owner = main;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+      }
     }
     if (Owner == null)
       WindowStartupLocation = WindowStartupLocation.CenterScreen;
