@@ -315,6 +315,9 @@ namespace MelsaRa.AppBuster.WinApp
         /// </summary>
         private static int RunBrokerMode()
         {
+            // The normal start's settings load and logging set-up come after this mode returns.
+            MelsaRa.AppBuster.WinApp.Configuration.AppConfig.Load();
+            InitializeLogging();
             MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Warning("Broker mode requested, but this build does not include the elevation broker.");
             return 69; // EX_UNAVAILABLE
         }
@@ -442,8 +445,12 @@ namespace MelsaRa.AppBuster.WinApp
                     Args = StartParameters.Args,
                 });
             }
-            catch
+            catch (Exception ex)
             {
+                // The new process did not start (for example, the elevation prompt was declined),
+                // so this instance keeps running and takes the single-instance lock back.
+                MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Error(ex, "Restarting the application failed.");
+                SingleInstance.IsFirstInstanceOfApplication(true);
                 return;
             }
 

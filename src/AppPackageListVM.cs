@@ -304,7 +304,7 @@ public class AppPackageListVM : ObservableCollection<AppPackageVM>
                 item.IsHidden = true;
                 isAccepted = false;
             }
-            else if (ShowItems.HasFlag(ShowItemsType.All))
+            else if (ShowItems == ShowItemsType.All)
             {
                 // When ComponentType carries several flags, the first branch that matches decides,
                 // so the order of these checks matters.
@@ -338,16 +338,16 @@ public class AppPackageListVM : ObservableCollection<AppPackageVM>
                 else
                     isAccepted = true;
             }
-            else if (ShowItems.HasFlag(ShowItemsType.Desktop) && item.ComponentType.HasFlag(ComponentType.StoreApp))
+            else if (ShowItems == ShowItemsType.Desktop && item.ComponentType.HasFlag(ComponentType.StoreApp))
                 isAccepted = AppConfig.UserSettings.ShowDesktopApps;
 
-            else if (ShowItems.HasFlag(ShowItemsType.Windows) && (item.ComponentType.HasFlag(ComponentType.WindowsApp) || item.ComponentType.HasFlag(ComponentType.UpdateOrHotfix)))
+            else if (ShowItems == ShowItemsType.Windows && (item.ComponentType.HasFlag(ComponentType.WindowsApp) || item.ComponentType.HasFlag(ComponentType.UpdateOrHotfix)))
                 isAccepted = AppConfig.UserSettings.ShowWindowsApps;
 
-            else if (ShowItems.HasFlag(ShowItemsType.Framework) && item.ComponentType.HasFlag(ComponentType.FmkApp))
+            else if (ShowItems == ShowItemsType.Framework && item.ComponentType.HasFlag(ComponentType.FmkApp))
                 isAccepted = AppConfig.UserSettings.ShowSystemApps;
 
-            else if (ShowItems.HasFlag(ShowItemsType.System) && item.IsSystemApp)
+            else if (ShowItems == ShowItemsType.System && item.IsSystemApp)
                 isAccepted = AppConfig.UserSettings.ShowSystemApps;
 
             else
@@ -415,7 +415,7 @@ public class AppPackageListVM : ObservableCollection<AppPackageVM>
         else if (applyRecommendationFilter && AppConfig.UserSettings.ShowOnlyAppsWithRecommendation && item.HasNoRecommendation)
             accepted = false;
 
-        else if (ShowItems.HasFlag(ShowItemsType.All))
+        else if (ShowItems == ShowItemsType.All)
         {
             if (item.ComponentType.HasFlag(ComponentType.StoreApp))
                 accepted = AppConfig.UserSettings.ShowDesktopApps;
@@ -447,16 +447,16 @@ public class AppPackageListVM : ObservableCollection<AppPackageVM>
             else
                 accepted = true;
         }
-        else if (ShowItems.HasFlag(ShowItemsType.Desktop) && item.ComponentType.HasFlag(ComponentType.StoreApp))
+        else if (ShowItems == ShowItemsType.Desktop && item.ComponentType.HasFlag(ComponentType.StoreApp))
             accepted = AppConfig.UserSettings.ShowDesktopApps;
 
-        else if (ShowItems.HasFlag(ShowItemsType.Windows) && (item.ComponentType.HasFlag(ComponentType.WindowsApp) || item.ComponentType.HasFlag(ComponentType.UpdateOrHotfix)))
+        else if (ShowItems == ShowItemsType.Windows && (item.ComponentType.HasFlag(ComponentType.WindowsApp) || item.ComponentType.HasFlag(ComponentType.UpdateOrHotfix)))
             accepted = AppConfig.UserSettings.ShowWindowsApps;
 
-        else if (ShowItems.HasFlag(ShowItemsType.Framework) && item.ComponentType.HasFlag(ComponentType.FmkApp))
+        else if (ShowItems == ShowItemsType.Framework && item.ComponentType.HasFlag(ComponentType.FmkApp))
             accepted = AppConfig.UserSettings.ShowSystemApps;
 
-        else if (ShowItems.HasFlag(ShowItemsType.System) && item.IsSystemApp)
+        else if (ShowItems == ShowItemsType.System && item.IsSystemApp)
             accepted = AppConfig.UserSettings.ShowSystemApps;
 
         else

@@ -823,8 +823,8 @@ namespace MelsaRa.AppBuster.WinApp
                 // An empty filter, or an item without a display name, is always accepted.
                 if (Filter != string.Empty && item.DisplayName is not null)
                 {
-                    if ((item.DisplayName.ToLower().IndexOf(Filter) >= 0)
-                        || (item.Description.ToLower().IndexOf(Filter) >= 0))
+                    if ((item.DisplayName.ToLower().IndexOf(Filter.ToLower()) >= 0)
+                        || (item.Description.ToLower().IndexOf(Filter.ToLower()) >= 0))
                     {
                         item.SearchText = Filter;
                         e.Accepted = true;
@@ -3065,7 +3065,7 @@ namespace MelsaRa.AppBuster.WinApp
                             // Ignore Non-Ansi characters
                             var clipboardFilename = PathEx.SanitizeFilename(itemVM.DisplayName ?? string.Empty, string.Empty);
                             var fileToLaunchNotepad = ExportFileForNotepadPath(clipboardFilename);
-                            fileToLaunchNotepad = fileToLaunchNotepad.Replace(" ", String.Empty);
+                            fileToLaunchNotepad = Path.Combine(Path.GetDirectoryName(fileToLaunchNotepad), Path.GetFileName(fileToLaunchNotepad).Replace(" ", String.Empty));
 
                             MelsaRa.Shared.Lib.UI.Support.ClipboardEx.SendTextToNotepad(clipboardText, fileToLaunchNotepad, true);
                         }

@@ -422,10 +422,10 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel
                     ComponentType.OrphanedDesktopApp => "8",
                     ComponentType.DefectApp => "9",
                     ComponentType.StagedRemnant => "a",
-                    _ => "10",
+                    _ => "b",
                 };
                 // Type prefixes compare as strings. StagedRemnant uses "a" so that it follows "9".
-                // A combined ComponentType value matches no arm and takes "10".
+                // A combined ComponentType value matches no arm and takes "b", after all others.
                 SortPriority += DisplayName;
                 return SortPriority;
             }
@@ -865,6 +865,8 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel
                 {
                     foreach (Windows.ApplicationModel.Package Package in AppPackage.Packages)
                     {
+                        if (Description.Length > 0)
+                            Description += Environment.NewLine;
                         Description += Package.Id.Name + Environment.NewLine;
                         Description += Package.Id.FullName;
                     }

@@ -169,7 +169,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Controls
                     {
                         AnimationState = AnimationPhase.Outro;
                     }
-                    else
+                    else if (AnimationImages.Count > 0)
                     {
                         // Repeat the animation
                         ImageSource = AnimationImages[CurrentImageIndex];
@@ -185,7 +185,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Controls
                     // the last frame ends the animation.
                     ImageSource = OutroImages[CurrentImageIndex];
                 }
-                else if (CurrentImageIndex == OutroImages.Count - 1)
+                else
                 {
                     AnimationState = AnimationPhase.None;
                     // This is the only place the timer is stopped.
