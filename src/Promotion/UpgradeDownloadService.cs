@@ -150,7 +150,8 @@ public sealed class UpgradeDownloadService : IDisposable
 	public async Task<string> DownloadAsync(UpgradeResolveResult resolveResult, IProgress<(long BytesRead, long TotalBytes)> progress, CancellationToken cancellationToken)
 	{
 		// Linked so that both CancelDownload and the caller's token stop the transfer. The source
-		// is replaced on each call.
+		// is replaced on each call, and the previous one is disposed with its link.
+		_cts?.Dispose();
 		_cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 		var token = _cts.Token;
 

@@ -91,7 +91,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Controls
         private List<ImageSource> OutroImages = new List<ImageSource>();
         private AnimationPhase AnimationState = AnimationPhase.None;
         /// <summary>
-        /// Set by Stop and read only when the loop wraps around. Start does not clear it.
+        /// Set by Stop and read only when the loop wraps around. Start clears it.
         /// </summary>
         private bool AnimationStopped = false;
         private ImageSource Image = null;
@@ -228,6 +228,10 @@ namespace MelsaRa.AppBuster.WinApp.UI.Controls
         /// </summary>
         public void Start()
         {
+            // A timer of an earlier start is stopped, and the intro begins again at its first frame.
+            Timer?.Stop();
+            CurrentImageIndex = 0;
+            AnimationStopped = false;
             AnimationState = AnimationPhase.Intro;
             Timer = new System.Windows.Threading.DispatcherTimer();
             // For example, FramesPerSecond = 25 gives 1/25 s = 40 ms per tick.
