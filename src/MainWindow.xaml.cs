@@ -3521,7 +3521,7 @@ namespace MelsaRa.AppBuster.WinApp
             // A negative id selects the default help page.
             if (helpID < 0)
             {
-                helpID = 100;
+                helpID = SharedGlobals.HelpID_Help;
             }
             GoID.OpenHelpID(helpID, null);
         }

@@ -47,7 +47,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs
             SettingsModel Model = new SettingsModel
             {
                 Title = SettingsDialog_Title,
-                HelpID = 102,
+                HelpID = SharedGlobals.HelpID_SettingsDialog,
             };
 
             GeneralSettingsPage GeneralPage = Model.AddGeneralPage(Edited, SharedGlobals.Localizations, new GeneralSettingsPageOptions {
