@@ -2420,7 +2420,7 @@ namespace MelsaRa.AppBuster.WinApp
                     Text = g.Key,
                     Count = g.Count(),
                     // several types share one text, so the tab is ordered by its lowest type
-                    Order = g.Min(p => (long)(int)p.ComponentType)
+                    Order = g.Min(p => (long)p.ComponentType)
                 })
                 .OrderBy(g => g.Order)
                 .ToList();
@@ -2448,7 +2448,7 @@ namespace MelsaRa.AppBuster.WinApp
                         Style = (Style)FindResource("DefaultTabItemStyle"),
                     };
                     AutomationProperties.SetAutomationId(tab, "MainWindow.GroupTabs."
-                        + ((ComponentType)(int)group.Order).ToString().Replace(", ", "+"));
+                        + ((ComponentType)group.Order).ToString().Replace(", ", "+"));
                     GroupByTypeTabControl.Items.Add(tab);
                 }
                 GroupByTypeTabControl.SelectedIndex = selectedIndex;

@@ -18,7 +18,6 @@ public static class MainWindowEx
     {
         // (determine the window handle)
         var handle = new WindowInteropHelper(window).Handle;
-        var placement = WindowPlacement.GetPlacementList(handle);
-        return placement;
+        return WindowPlacement.GetPlacementList(handle);
     }
 }

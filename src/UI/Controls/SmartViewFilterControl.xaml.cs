@@ -268,7 +268,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Controls
       foreach (SmartView view in System.Enum.GetValues<SmartView>())
       {
         // Compares references, so only the exact chip instance matches.
-        if (GetChip(view) == (object)element)
+        if (GetChip(view) == element)
           return view;
       }
       return null;
