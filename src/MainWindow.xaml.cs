@@ -1820,8 +1820,8 @@ namespace MelsaRa.AppBuster.WinApp
             };
             // Handlers are attached before RunWorkerAsync, so no progress report or completion can
             // be missed.
-            Worker.ProgressChanged += ActionDialog.RunBackup_Worker_ProgressChanged;
-            Worker.RunWorkerCompleted += ActionDialog.RunBackup_Worker_RunWorkerCompleted;
+            Worker.ProgressChanged += ActionDialog.Worker_ProgressChanged;
+            Worker.RunWorkerCompleted += ActionDialog.Worker_RunWorkerCompleted;
             Worker.WorkerSupportsCancellation = true;
             Worker.WorkerReportsProgress = true;
             if (actionType == ActionDialog.ActionType.Install)
@@ -1931,8 +1931,8 @@ namespace MelsaRa.AppBuster.WinApp
                 FinishProgress = FinishProgress,
                 RetryRequested = failed => StartUninstall(removalType, failed)
             };
-            Worker.ProgressChanged += ActionDialog.RunBackup_Worker_ProgressChanged;
-            Worker.RunWorkerCompleted += ActionDialog.RunBackup_Worker_RunWorkerCompleted;
+            Worker.ProgressChanged += ActionDialog.Worker_ProgressChanged;
+            Worker.RunWorkerCompleted += ActionDialog.Worker_RunWorkerCompleted;
             Worker.DoWork += _UninstallApps;
             ShowActionDialogExclusive(ActionDialog);
             PauseEvent = new ManualResetEvent(true);

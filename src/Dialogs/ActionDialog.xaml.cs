@@ -546,7 +546,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
             }
         }
 
-        public void RunBackup_Worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        public void Worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             var status = (Status)e.UserState;
             this.SetStatus(status);
@@ -583,7 +583,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
             }
         }
 
-        public void RunBackup_Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        public void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             FinishRun(e.Cancelled);
         }
@@ -619,7 +619,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                 //cancela o evento de fechar do 'x'
                 e.Cancel = true;
 
-                //no RunBackup_Worker_ProgressChanged é perguntado
+                //no Worker_ProgressChanged é perguntado
                 //se quer mesmo cancelar
             }
         }
